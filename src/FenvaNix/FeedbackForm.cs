@@ -52,7 +52,7 @@ namespace FenvaNix
             Controls.Add(_send);
 
             var cancel = MakeButton("取消", 300, 276, 156, Color.FromArgb(52, 46, 36), Color.FromArgb(230, 224, 214));
-            cancel.Click += (sender, e) => Close();
+            cancel.Click += (s, e) => Close();
             Controls.Add(cancel);
         }
 

@@ -21,7 +21,7 @@ namespace FenvaNix
     /// </summary>
     internal static class UpdateService
     {
-        private const string ManifestUrl = "https://updates.example/download/version.json";
+        private static readonly string ManifestUrl = System.Configuration.ConfigurationManager.AppSettings["ManifestUrl"] ?? "https://updates.example/download/version.json";
 
         public static UpdateInfo Check(string toolKey) { return Fetch(toolKey); }
 
@@ -744,5 +744,34 @@ namespace FenvaNix
             }
             base.OnFormClosing(e);
         }
+    }
+
+    /// <summary>
+    /// One tool's entry in the version manifest, as Fetch reads it.
+    /// </summary>
+    internal sealed class UpdateInfo
+    {
+        public Version Version;
+        public string Url = "";
+        public string Sha256 = "";
+        public string Notes = "";
+        // full = 直接替换 EXE；setup = 下载安装包静默安装
+        public string Type = "full";
+        public string DeltaBase = "";
+        public List<UpdateFile> DeltaFiles = new List<UpdateFile>();
+
+        public bool HasDelta { get { return DeltaBase.Length > 0 && DeltaFiles.Count > 0; } }
+
+        public bool IsSetup { get { return Type == "setup"; } }
+    }
+
+    /// <summary>
+    /// One file of a delta update: its path inside the install folder, hash and size.
+    /// </summary>
+    internal sealed class UpdateFile
+    {
+        public string Path = "";
+        public string Sha256 = "";
+        public long Size;
     }
 }

@@ -373,10 +373,15 @@ namespace PelriRix
             }
             finally
             {
-                boldSmall.Dispose();
-                h1.Dispose();
-                h2.Dispose();
-                h3.Dispose();
+                // The box keeps drawing its runs with these fonts (Mono's RichTextBox holds them
+                // rather than copying them), so they go when the box goes.
+                box.Disposed += delegate
+                {
+                    boldSmall.Dispose();
+                    h1.Dispose();
+                    h2.Dispose();
+                    h3.Dispose();
+                };
             }
         }
 
@@ -408,10 +413,9 @@ namespace PelriRix
                 int end = text.IndexOf("**", star + 2, StringComparison.Ordinal);
                 if (end < 0) { AppendRun(box, text.Substring(i), font, color); return; }
                 if (star > i) AppendRun(box, text.Substring(i, star - i), font, color);
-                using (Font bold = new Font(font, FontStyle.Bold))
-                {
-                    AppendRun(box, text.Substring(star + 2, end - star - 2), bold, color);
-                }
+                Font bold = new Font(font, FontStyle.Bold);
+                box.Disposed += delegate { bold.Dispose(); };
+                AppendRun(box, text.Substring(star + 2, end - star - 2), bold, color);
                 i = end + 2;
             }
         }

@@ -78,6 +78,9 @@ namespace PelriRix
             }
         }
 
+        // Kept out of Main: Mono's JIT would otherwise load the engine's assembly while compiling
+        // Main, before Prepare has pointed it at the runtime directory.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void WarmupOcr()
         {
             // 引擎配置放在 Ocr 里，这里只负责触发预热

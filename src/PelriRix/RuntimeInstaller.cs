@@ -16,7 +16,7 @@ namespace PelriRix
     /// </summary>
     internal static class RuntimeInstaller
     {
-        public const string ArchiveUrl = "https://downloads.example/download/receipt/runtime.zip";
+        public static readonly string ArchiveUrl = System.Configuration.ConfigurationManager.AppSettings["ArchiveUrl"] ?? "https://downloads.example/download/receipt/runtime.zip";
         public const string ArchiveSha256 = "298a223c23403703907541be1eaf3d9a56611f749e9bdabf1e0abb76a38b3d8f";
         public const long ArchiveSize = 123908371;
 
