@@ -42,7 +42,7 @@ namespace PelriRix
             pick.Location = new Point(24, 72);
             Controls.Add(pick);
 
-            _windows = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Theme.Input, ForeColor = Theme.Text, FlatStyle = FlatStyle.Flat, };
+            _windows = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, ForeColor = SystemColors.WindowText, };
             _windows.SetBounds(24, 96, 340, 28);
             _windows.SelectionChangeCommitted += (s, e) => KeepChoice();
             Controls.Add(_windows);
@@ -286,17 +286,19 @@ namespace PelriRix
             return byTitle == null ? IntPtr.Zero : byTitle.Handle;
         }
 
-        /// <summary>按窗口在屏幕上的位置截图；窗口没了或大小为 0 返回 null</summary>
+        /// <summary>按窗口在屏幕上的位置截图（只截屏幕内的部分）；窗口没了或不在屏幕上返回 null</summary>
         public static Bitmap Capture(IntPtr hWnd)
         {
             try
             {
                 RECT r;
-                if (!GetWindowRect(hWnd, out r) || r.Right <= r.Left || r.Bottom <= r.Top) return null;
-                var bitmap = new Bitmap(r.Right - r.Left, r.Bottom - r.Top);
+                if (!GetWindowRect(hWnd, out r)) return null;
+                Rectangle area = Rectangle.Intersect(Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom), SystemInformation.VirtualScreen);
+                if (area.Width <= 0 || area.Height <= 0) return null;
+                var bitmap = new Bitmap(area.Width, area.Height);
                 using (Graphics g = Graphics.FromImage(bitmap))
                 {
-                    g.CopyFromScreen(r.Left, r.Top, 0, 0, bitmap.Size);
+                    g.CopyFromScreen(area.Left, area.Top, 0, 0, bitmap.Size);
                 }
                 return bitmap;
             }

@@ -63,7 +63,7 @@ namespace PaddleOCRSharp
             try
             {
                 bitmap.Save(image, ImageFormat.Png);
-                string tsv = Run("\"" + image + "\" stdout --tessdata-dir \"" + _modelDir + "\" -l " + _language + " --psm 6 tsv", 60000);
+                string tsv = Run("\"" + image + "\" stdout --tessdata-dir \"" + _modelDir + "\" -l " + _language + " --psm 6 -c tessedit_create_tsv=1", 60000);
                 return ParseLines(tsv);
             }
             finally

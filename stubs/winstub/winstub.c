@@ -128,11 +128,12 @@ int GetWindowRect(void *hwnd, RECT *rect)
     int x, y;
     Window w = (Window)(uintptr_t)hwnd;
     if (!display() || !attributes(w, &attr)) return 0;
-    XTranslateCoordinates(dpy, w, attr.root, 0, 0, &x, &y, &child);
+    /* The whole window, its border included, as Windows gives it. */
+    XTranslateCoordinates(dpy, w, attr.root, -attr.border_width, -attr.border_width, &x, &y, &child);
     rect->left = x;
     rect->top = y;
-    rect->right = x + attr.width;
-    rect->bottom = y + attr.height;
+    rect->right = x + attr.width + 2 * attr.border_width;
+    rect->bottom = y + attr.height + 2 * attr.border_width;
     return 1;
 }
 
