@@ -215,7 +215,8 @@ namespace StandIn
             resp.ContentType = "application/json; charset=utf-8";
             resp.ContentLength64 = bytes.Length;
             resp.OutputStream.Write(bytes, 0, bytes.Length);
-            return body["code"] + " " + body["msg"];
+            var data = body["data"] as Dictionary<string, object>;
+            return body["code"] + " " + body["msg"] + (data != null && data.ContainsKey("status") ? " " + data["status"] : "");
         }
 
         private string SendFile(HttpListenerResponse resp, string relative)
