@@ -25,10 +25,16 @@ namespace PelriRix.Tests
             return game;
         }
 
-        private static string Answer()
+        private static string Answer(UserProfile profile = null)
         {
-            using (var main = new MainForm("token", new UserProfile()))
+            using (var main = new MainForm("token", profile ?? new UserProfile()))
             {
+                if (profile != null)
+                {
+                    // The header and the kept choice, as the window opens.
+                    Assert.Contains(main.Controls.OfType<Label>(), l => l.Text == profile.DisplayName + "  ·  " + profile.IdText);
+                    Assert.Equal(GameTitle, main.Controls.OfType<ComboBox>().Single().Text);
+                }
                 return AppFixture.Ui(() => main.Answer());
             }
         }
@@ -41,7 +47,7 @@ namespace PelriRix.Tests
                 var chosen = GameWindow.List().Single(w => w.Title == GameTitle);
                 AppConfig.WindowTitle = chosen.Title;
                 AppConfig.WindowPid = chosen.Pid;
-                Assert.Equal("曹雪芹", Answer());
+                Assert.Equal("曹雪芹", Answer(new UserProfile { Id = 7, Nickname = "小石" }));
             }
         }
 

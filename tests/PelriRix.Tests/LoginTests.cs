@@ -37,6 +37,31 @@ namespace PelriRix.Tests
         }
 
         [Fact]
+        public void SavedTokenCountsForThisBootOnly()
+        {
+            AppConfig.SaveToken("token-of-this-boot");
+            Assert.Equal("token-of-this-boot", AppConfig.TokenForCurrentBoot);
+            AppConfig.ClearToken();
+            Assert.Equal("", AppConfig.TokenForCurrentBoot);
+        }
+
+        [Fact]
+        public void AgreementIsRenderedAndItsButtonsAnswer()
+        {
+            using (var agreement = new AgreementForm())
+            {
+                string text = agreement.Controls.OfType<RichTextBox>().Single().Text;
+                Assert.StartsWith("青石工坊全能答题器 用户协议\n", text);
+                Assert.Contains("截图范围：\u3000仅限您选择的游戏窗口", text);
+                Assert.DoesNotContain("**", text);
+                Assert.DoesNotContain("| ---", text);
+                agreement.Show();
+                agreement.Controls.OfType<Button>().Single(b => b.Text == "不同意，退出软件").PerformClick();
+                Assert.Equal(DialogResult.Cancel, agreement.DialogResult);
+            }
+        }
+
+        [Fact]
         public void OnlyTheNewestTokenOfAUserIsValid()
         {
             string first = _app.Login("13900000001");

@@ -76,6 +76,7 @@ namespace PelriRix.Tests
             {
                 Assert.True(program.WaitForExit(60000));
             }
+            Assert.Contains("软件启动 v1.0.0（PelriRix.exe）", File.ReadAllText(Path.Combine(dir, "config", "PelriRixHelper", "diagnostics.log")));
             string step = LastApplyStep();
             Assert.Contains("apply-update.ps1", step);
             Assert.Contains("-Target " + Path.Combine(dir, "PelriRix.exe"), step);
