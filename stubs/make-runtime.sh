@@ -8,7 +8,7 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 out=${1:?usage: make-runtime.sh OUT_DIR}
-dll=$(ls "$root"/stubs/PaddleOCRSharp/bin/*/net48/PaddleOCRSharp.dll | head -n 1)
+dll=$(ls -t "$root"/stubs/PaddleOCRSharp/bin/*/net48/PaddleOCRSharp.dll | head -n 1)
 size=$(sed -n 's/.*ArchiveSize = \([0-9]*\);.*/\1/p' "$root/src/PelriRix/RuntimeInstaller.cs")
 rm -rf "$out/runtime"
 mkdir -p "$out/runtime/inference" "$out/download/receipt"

@@ -2,7 +2,8 @@
 # Starts PelriRix the way a user runs it here: builds it, puts the stand-in config and the
 # winstub library beside the exe, starts the stand-in server (log: stubs/run/server.log), installs
 # the recognition runtime into RuntimeInstaller.BaseDir by hand (the stand-in archive can't match
-# the fixed SHA-256), puts the powershell.exe stand-in on the PATH and runs the exe with Mono.
+# the fixed SHA-256), puts the powershell.exe stand-in on the PATH, serves the forms' font with
+# stubs/fonts.conf and runs the exe with Mono.
 # Usage: bash stubs/start.sh [--no-runtime]   (--no-runtime removes the runtime, so the install
 # dialog shows). Needs an X display (DISPLAY, or xvfb-run).
 set -euo pipefail
@@ -25,6 +26,6 @@ fi
 mono "$root/stubs/StandInServer/bin/Release/net48/StandInServer.exe" $port "$run/download" "$run/feedback.log" >> "$run/server.log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
-sleep 1
+for i in $(seq 100); do (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
 cd "$out"
-PATH="$root/stubs:$PATH" mono PelriRix.exe
+FONTCONFIG_FILE="$root/stubs/fonts.conf" PATH="$root/stubs:$PATH" mono PelriRix.exe
