@@ -181,6 +181,8 @@ namespace FenvaNix
         private readonly System.Windows.Forms.Timer _autoClose;
         private WebClient _client;
         private bool _openDownloadOnClose;
+        /// <summary>Set when the dialog closes, so the delta worker stops and starts no apply script.</summary>
+        private volatile bool _closed;
 
         public UpdateForm(UpdateInfo info)
         {
@@ -396,6 +398,7 @@ namespace FenvaNix
                 long doneBytes = 0;
                 for (int i = 0; i < toFetch.Count; i++)
                 {
+                    if (_closed) { return; }
                     UpdateFile item = toFetch[i];
                     string dest = ResolveInside(tempDir, item.Path);
                     // Called only for its check: it throws when the path would land outside the
@@ -460,6 +463,9 @@ namespace FenvaNix
                 File.WriteAllText(script, body, new UTF8Encoding(false));
 
                 string args = "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + script + "\" -WaitPid " + Process.GetCurrentProcess().Id + " -Source \"" + sourceDir + "\" -Target \"" + Path.GetDirectoryName(Application.ExecutablePath) + "\" -Exe \"" + Application.ExecutablePath + "\"";
+                // The user closed the dialog while files were downloading: the program goes on
+                // running, so nothing may be copied over it.
+                if (_closed) { return; }
                 ProcessStartInfo psi = new ProcessStartInfo("powershell.exe", args);
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
@@ -722,6 +728,7 @@ namespace FenvaNix
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
+            _closed = true;
             try
             {
                 if (_openDownloadOnClose)

@@ -31,6 +31,8 @@ namespace PelriRix
         }
 
         private static ConfigData _data;
+        /// <summary>The file exists but could not be read: Save leaves it alone for this run.</summary>
+        private static bool _readFailed;
 
         private static ConfigData Data
         {
@@ -167,15 +169,20 @@ namespace PelriRix
                     if (data != null) return data;
                 }
             }
+            catch (IOException) { _readFailed = true; }
+            catch (UnauthorizedAccessException) { _readFailed = true; }
             catch { }
-            // A missing or unreadable file falls back to defaults. This silently drops the token
-            // and the device ID.
+            // A missing, locked, unreadable or malformed file falls back to defaults. Save then
+            // replaces only a malformed one; a locked or unreadable one keeps its token and device
+            // ID for the next run.
             return new ConfigData();
         }
 
         private static void Save()
         {
-            // Write errors are swallowed. The change then lives only in memory for this run.
+            // Write errors are swallowed. The change then lives only in memory for this run, as
+            // it does when the file could not be read.
+            if (_readFailed) return;
             try
             {
                 if (!Directory.Exists(Dir)) Directory.CreateDirectory(Dir);

@@ -60,6 +60,17 @@ int EnumWindows(EnumWindowsProc proc, void *lparam)
 {
     Window root, parent, *children = NULL;
     unsigned int n;
+    unsigned long count = 0;
+    /* Under a window manager the root's children are its frames; its client list (bottom to top)
+       names the programs' own windows. */
+    unsigned char *list = display() ? property(DefaultRootWindow(dpy), "_NET_CLIENT_LIST_STACKING", XA_WINDOW, &count) : NULL;
+    if (list) {
+        for (unsigned long i = count; i > 0; i--) {
+            if (!proc((void *)(uintptr_t)((unsigned long *)list)[i - 1], lparam)) break;
+        }
+        XFree(list);
+        return 1;
+    }
     if (!display() || !XQueryTree(dpy, DefaultRootWindow(dpy), &root, &parent, &children, &n)) return 0;
     /* XQueryTree lists bottom to top; Windows lists top to bottom. */
     for (unsigned int i = n; i > 0; i--) {

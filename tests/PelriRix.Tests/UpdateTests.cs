@@ -2,9 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using FenvaNix;
 using Xunit;
 
@@ -150,6 +153,39 @@ namespace PelriRix.Tests
             }
             Assert.Contains(_app.Server.Requests.Skip(seen), r => r.StartsWith("POST /api/login/qrcode"));
             Assert.DoesNotContain(_app.Server.Requests.Skip(seen), r => r.Contains("outside.txt"));
+        }
+
+        [Fact]
+        public void ClosingTheDialogDuringADeltaDownloadStartsNoApplyScript()
+        {
+            byte[] body = Encoding.UTF8.GetBytes("late");
+            string name = "late-" + Guid.NewGuid().ToString("N") + ".txt";
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var info = new UpdateInfo { Version = new Version(99, 0, 0), Url = "x", DeltaBase = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port };
+            info.DeltaFiles.Add(new UpdateFile { Path = "data/" + name, Sha256 = Sha(body), Size = body.Length });
+            Task<TcpClient> request = listener.AcceptTcpClientAsync();
+            using (var form = new UpdateForm(info))
+            {
+                // The user closes the dialog while the file is still on its way.
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += delegate { if (request.IsCompleted) { timer.Stop(); form.Close(); } };
+                timer.Start();
+                form.ShowDialog();
+                Assert.False(form.Applied);
+            }
+            using (TcpClient client = request.Result)
+            using (NetworkStream stream = client.GetStream())
+            {
+                stream.Read(new byte[4096], 0, 4096);
+                byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                stream.Write(head, 0, head.Length);
+                stream.Write(body, 0, body.Length);
+            }
+            listener.Stop();
+            Func<bool> applied = () => File.Exists(_app.PowerShellLog) && File.ReadAllText(_app.PowerShellLog).Contains(name);
+            for (int i = 0; i < 50 && !applied(); i++) Thread.Sleep(100);
+            Assert.False(applied());
         }
     }
 }
