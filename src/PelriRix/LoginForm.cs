@@ -315,8 +315,8 @@ namespace PelriRix
                         if (IsTableSeparator(trimmed)) continue;
                         // Trim('|') strips every outer pipe. Example: "| 名称 | 说明 |" gives cells "
                         // 名称 " and " 说明 ", rendered as bold "名称：", a full-width space, then "说明".
-                        string körper = trimmed.Trim('|');
-                        string[] cells = körper.Split('|');
+                        string body = trimmed.Trim('|');
+                        string[] cells = body.Split('|');
                         for (int i = 0; i < cells.Length; i++)
                         {
                             string cell = cells[i].Trim();

@@ -67,10 +67,10 @@ namespace PelriRix
                 if (n.Length >= 6) candidates.Add(n);
                 // The text up to and including the question mark becomes its own candidate. A mark
                 // at position 0 is ignored.
-                int semi = rawLine.IndexOfAny(new char[] { '？', '?' });
-                if (semi > 0)
+                int questionMark = rawLine.IndexOfAny(new char[] { '？', '?' });
+                if (questionMark > 0)
                 {
-                    string left = Normalize(rawLine.Substring(0, semi + 1));
+                    string left = Normalize(rawLine.Substring(0, questionMark + 1));
                     if (left.Length >= 6) candidates.Add(left);
                 }
             }
