@@ -110,10 +110,9 @@ namespace FenvaNix
                     info.DeltaBase = GetString(tool, "deltaBase");
                     if (tool.ContainsKey("deltaFiles"))
                     {
-                        object[] rawFiles = tool["deltaFiles"] as object[];
                         // Arrays may come back as object[] or as another IEnumerable, so both are
                         // accepted. A string is excluded because it would enumerate characters.
-                        System.Collections.IEnumerable list = rawFiles != null ? (System.Collections.IEnumerable)rawFiles : tool["deltaFiles"] as System.Collections.IEnumerable;
+                        System.Collections.IEnumerable list = tool["deltaFiles"] as System.Collections.IEnumerable;
                         if (list != null && !(tool["deltaFiles"] is string))
                         {
                             foreach (object item in list)

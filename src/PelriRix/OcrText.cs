@@ -124,7 +124,7 @@ namespace PelriRix
                     {
                         if (block == null || string.IsNullOrEmpty(block.Text)) continue;
                         sb.AppendLine(block.Text.Trim());
-                        minScore = Math.Min(minScore, (double)block.Score);
+                        minScore = Math.Min(minScore, block.Score);
                         any = true;
                     }
                 }
