@@ -40,7 +40,7 @@ namespace PelriRix.Tests
         }
 
         [Fact]
-        public void AnswerJobShowsTheBankAnswerForTheChosenWindow()
+        public void AnswerShowsTheBankAnswerForTheChosenWindow()
         {
             using (ShowQuestion("红楼梦的作者是谁？"))
             {
